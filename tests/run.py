@@ -146,11 +146,11 @@ def test_wheel_capture():
     host.ready()
 
     def taken(x, y):
-        total, seen = host.state()["total"], len(delivered())
+        before, seen = wait(host.state)["total"], len(delivered())
         host.request()
         time.sleep(0.2)
         turn(x, y)
-        wait(lambda: host.state()["total"] == total - 120)
+        wait(lambda: (host.state() or {}).get("total") == before - 120)
         assert len(delivered()) == seen
 
     def passed(x=400, y=250, **request):
@@ -162,7 +162,7 @@ def test_wheel_capture():
 
     taken(400, 250)
     taken(400, 250)
-    assert host.state()["total"] == -240
+    assert wait(host.state)["total"] == -240
     # At 150% the card's logical right 500 and bottom 300 are 750 and 450 physical pixels.
     taken(100 + 740, 100 + 440)
     passed(100 + 760, 250)
@@ -182,7 +182,7 @@ def test_wheel_capture():
     passed(age=3)
     passed(scrollable=False)
     passed(right=0)
-    assert host.state()["total"] == -480
+    assert wait(host.state)["total"] == -480
 
 
 def test_stop_and_clean_up():
