@@ -118,7 +118,7 @@ static class CaveWheelBridge {
       if (completed) try { Directory.Delete(folder, false); } catch {}
     }
   }
-  static string Quote(string value) { return "\"" + value.Replace("\"", "") + "\""; }
+  static string Quote(string value) { return "\"" + Regex.Replace(value.Replace("\"", ""), @"\\+$", "$0$0") + "\""; }
   static string CanonicalDirectory(string value) {
     // Resolve 8.3 short spellings before comparing paths.
     var full = Path.GetFullPath(value); var result = new StringBuilder(32768);

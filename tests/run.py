@@ -74,13 +74,13 @@ def alive(pid):
 class Host:
     """A session folder with its request, and an AfterFX process with its window in the foreground."""
 
-    def __init__(self, afterfx=True):
+    def __init__(self, afterfx=True, title=TITLE):
         self.session = "%d_%d" % (os.getpid(), next(numbers))
         self.folder = os.path.join(WORK, "cave_custom_wheel_" + self.session)
         os.makedirs(self.folder)
         if afterfx:
             self.afterfx = start(os.path.join(STUBS, "AfterFX"))
-            self.handle = window(self.afterfx.pid)
+            self.handle = window(self.afterfx.pid, title=title)
             write(desktop("foreground"), str(self.handle))
         self.request()
 
@@ -128,6 +128,10 @@ def test_launch():
     strays.append(state["pid"])
     assert state["pid"] != launcher.pid and state["ready"] is False and state["error"] == ERROR, state
     wait(lambda: not alive(state["pid"]))
+    # A title that ends in a backslash reaches the watcher whole.
+    host = Host(title=TITLE + "\\")
+    assert start("mono", EXE, "--launch", TITLE + "\\", host.folder, host.session).wait(10) == 0
+    strays.append(host.ready()["pid"])
 
 
 def test_watch_and_publish():
