@@ -69,7 +69,7 @@ static class CaveWheelBridge {
       Process.Start(info);
       return 0;
     }
-    var completed = false;
+    var completed = false; Exception failure = null;
     try {
       // Find the exact, unique After Effects host for this UI window.
       EnumProc callback = null; var head = new { count = 0 };
@@ -104,9 +104,9 @@ static class CaveWheelBridge {
             // State is republished at least once a second even when unchanged, so its timestamp
             // shows the watcher is alive.
             if (total != written || (DateTime.UtcNow - published).TotalSeconds > 1) WriteState("");
-          } catch (IOException) { } catch { Application.ExitThread(); }
+          } catch (IOException) { } catch (Exception error) { failure = error; Application.ExitThread(); }
         };
-        timer.Start(); Application.Run();
+        timer.Start(); Application.Run(); if (failure != null) throw failure;
       }
       completed = true; return 0;
     } catch (Exception error) { try { WriteState(error.Message); } catch {} return 1; }
