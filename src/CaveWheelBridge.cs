@@ -72,20 +72,20 @@ static class CaveWheelBridge {
     var completed = false; Exception failure = null;
     try {
       // Find the exact, unique After Effects host for this UI window.
-      EnumProc callback = null; var head = new { count = 0 };
+      EnumProc callback = null; var matches = 0;
       // This retries for about 2 seconds, 40 times 50 ms, and stops at the first pass with any
       // match. Exactly one match is then required.
-      for (var attempt = 0; attempt < 40 && head.count == 0; attempt++) {
+      for (var attempt = 0; attempt < 40 && matches == 0; attempt++) {
         if (callback == null) callback = (window, param) => {
           var text = new StringBuilder(512); GetWindowText(window, text, text.Capacity);
           if (text.ToString() != args[1]) return true;
           uint process; GetWindowThreadProcessId(window, out process);
           if (!string.Equals(Path.GetFileNameWithoutExtension(Process.GetProcessById((int)process).ProcessName), "AfterFX", StringComparison.OrdinalIgnoreCase)) return true;
-          target = window; owner = process; head = new { count = head.count + 1 }; return true;
+          target = window; owner = process; matches++; return true;
         };
-        EnumWindows(callback, IntPtr.Zero); if (head.count == 0) Thread.Sleep(50);
+        EnumWindows(callback, IntPtr.Zero); if (matches == 0) Thread.Sleep(50);
       }
-      if (head.count != 1) throw new Exception("Script window is missing or ambiguous");
+      if (matches != 1) throw new Exception("Script window is missing or ambiguous");
       property = "CAVE_Wheel_" + session;
       if (!SetProp(target, property, new IntPtr(1))) throw new Exception("Cannot bind script window");
       ReadRequest();
